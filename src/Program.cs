@@ -194,7 +194,7 @@ namespace Vfs.CommandLine
 
                     using (FileStream fstr = new FileStream(f, FileMode.Open, FileAccess.Read))
                     {
-                        using (var source = fs.File.Create(targetfilename, 4096))
+                        using (var target = fs.File.Create(targetfilename, 4096))
                         {
                             byte[] buff = new byte[32000];
                             Console.WriteLine("Copying "  + f + "  to "+targetfilename);
@@ -205,10 +205,10 @@ namespace Vfs.CommandLine
                                 if (read == 0)
                                     break;
 
-                                source.Write(buff, 0, read);
+                                target.Write(buff, 0, read);
                             }
 
-                            source.Flush();
+                            target.Flush();
                         }
                     }
 
