@@ -382,8 +382,8 @@ namespace Vfs.CommandLine
                     // thrown.
                     if (rest.Contains('*') || rest.Contains('?'))
                     {
-                        var b = fs.Directory.GetFiles(current_dir, rest);
-                        b.ToList().ForEach(file_name => fs.File.Delete(file_name));
+                        var files = fs.Directory.GetFiles(current_dir, rest);
+                        files.ToList().ForEach(file_name => fs.File.Delete(file_name));
                     }
                     else
                     {
