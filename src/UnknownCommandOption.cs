@@ -11,16 +11,16 @@ namespace Vfs.CommandLine
         /// <summary>
         /// The offending option letter, kept so Message can name it.
         /// </summary>
-        char p;
-        public UnknownCommandOption(char p)
+        char option;
+        public UnknownCommandOption(char option)
         {
-            this.p = p;
+            this.option = option;
         }
         public override string Message
         {
             get
             {
-                return "Command option '" + p + "' is not known";
+                return "Command option '" + option + "' is not known";
             }
         }
     }
