@@ -110,12 +110,10 @@ namespace Vfs.CommandLine
                     }
                     else if (line.StartsWith("mput", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string rest = line.Remove(0, 4).Trim();
                         DoMPut(current_dir);
                     }
                     else if (line.StartsWith("mget", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string rest = line.Remove(0, 4).Trim();
                         DoMGet(current_dir);
                     }
                     else
